@@ -36,6 +36,7 @@ namespace check_filesystem.Tests
 
         [Theory]
         [InlineData("check_filesystem")]
+        [InlineData("check_filesystem_e")]
         public void Scan_WholeMultiples_ReportsOkWithCount(string program)
         {
             MakeFile("a.dat", 1024);
@@ -50,6 +51,7 @@ namespace check_filesystem.Tests
 
         [Theory]
         [InlineData("check_filesystem")]
+        [InlineData("check_filesystem_e")]
         public void Scan_CorruptFiles_ReportsCriticalWithCountsAndPaths(string program)
         {
             MakeFile("a.dat", 1024);
@@ -68,6 +70,7 @@ namespace check_filesystem.Tests
 
         [Theory]
         [InlineData("check_filesystem")]
+        [InlineData("check_filesystem_e")]
         public void Timeout_LongScan_EndsAsUnknown(string program)
         {
             // Each folder links twice to the next, so the walk meets about a million folders.
@@ -90,8 +93,11 @@ namespace check_filesystem.Tests
 
         [Theory]
         [InlineData("check_filesystem", "filename=*.dat", "filesize=512")]
+        [InlineData("check_filesystem_e", "filename=*.dat", "filesize=512")]
         [InlineData("check_filesystem", "subdir=/", "filesize=512")]
+        [InlineData("check_filesystem_e", "subdir=/", "filesize=512")]
         [InlineData("check_filesystem", "subdir=/", "filename=*.dat")]
+        [InlineData("check_filesystem_e", "subdir=/", "filename=*.dat")]
         public void MissingArgument_AsksForArgValue(string program, string first, string second)
         {
             var (exitCode, output) = Run(program, first, second);
@@ -102,8 +108,11 @@ namespace check_filesystem.Tests
 
         [Theory]
         [InlineData("check_filesystem", "filesize=abc", "")]
+        [InlineData("check_filesystem_e", "filesize=abc", "")]
         [InlineData("check_filesystem", "filesize=0", "")]
+        [InlineData("check_filesystem_e", "filesize=0", "")]
         [InlineData("check_filesystem", "filesize=512", "missing")]
+        [InlineData("check_filesystem_e", "filesize=512", "missing")]
         public void BadInput_EndsAsUnknownWithMessage(string program, string filesize, string folder)
         {
             MakeFile("a.dat", 1024);
@@ -117,8 +126,11 @@ namespace check_filesystem.Tests
 
         [Theory]
         [InlineData("check_filesystem", "help", "filesize")]
+        [InlineData("check_filesystem_e", "help", "filesize")]
         [InlineData("check_filesystem", "usage", "subdir=PATH filename=VALUE filesize=VALUE")]
+        [InlineData("check_filesystem_e", "usage", "subdir=PATH filename=VALUE filesize=VALUE")]
         [InlineData("check_filesystem", "version", "check_filesystem - Revision: 1.2")]
+        [InlineData("check_filesystem_e", "version", "check_filesystem - Revision: 1.2")]
         public void InfoArgument_PrintsTextAndExitsUnknown(string program, string argument, string text)
         {
             var (exitCode, output) = Run(program, argument, "subdir=" + root, "filename=*.dat", "filesize=512");
@@ -130,6 +142,7 @@ namespace check_filesystem.Tests
 
         [Theory]
         [InlineData("check_filesystem")]
+        [InlineData("check_filesystem_e")]
         public void Debug_PrintsArgumentsFoldersAndVerdicts(string program)
         {
             MakeFile("a.dat", 1024);
