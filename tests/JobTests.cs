@@ -71,6 +71,27 @@ namespace check_filesystem.Tests
         [Theory]
         [InlineData("check_filesystem")]
         [InlineData("check_filesystem_e")]
+        public void Exclude_LeavesOutNamedSubfoldersOnly(string program)
+        {
+            MakeFile("a.dat", 1024);
+            MakeFile("sub/b.dat", 1000);
+            MakeFile("skip/below/c.dat", 7);
+
+            var (exitCode, output) = Run(program, "subdir=" + root, "filename=*.dat", "filesize=512", "exclude=skip,sub");
+
+            Assert.Equal(0, exitCode);
+            Assert.StartsWith("OK: 1 ", output);
+
+            (exitCode, output) = Run(program, "subdir=" + root, "filename=*.dat", "filesize=512", "exclude=SKIP");
+
+            Assert.Equal(2, exitCode);
+            Assert.Contains(Path.Combine(root, "sub", "b.dat"), output);
+            Assert.DoesNotContain("c.dat", output);
+        }
+
+        [Theory]
+        [InlineData("check_filesystem")]
+        [InlineData("check_filesystem_e")]
         public void Timeout_LongScan_EndsAsUnknown(string program)
         {
             // Each folder links twice to the next, so the walk meets about a million folders.

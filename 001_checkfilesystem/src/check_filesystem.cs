@@ -74,7 +74,7 @@ namespace check_filesystem
                 // direct children of the start folder can be excluded, not deeper ones.
                 if (exclude != null)
                     for (int i = 0; i <= exclude.Length - 1; i++)
-                        exclude[i] = path + @"\" + exclude[i];
+                        exclude[i] = path + Path.DirectorySeparatorChar + exclude[i];
 
                 if (debug == true)
                 {
