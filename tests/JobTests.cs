@@ -95,12 +95,13 @@ namespace check_filesystem.Tests
         public void Timeout_LongScan_EndsAsUnknown(string program)
         {
             // Each folder links twice to the next, so the walk meets about a million folders.
-            for (int i = 20; i > 0; i--)
+            string next = Directory.CreateDirectory(Path.Combine(root, "d20")).FullName;
+            for (int i = 19; i > 0; i--)
             {
                 string dir = Directory.CreateDirectory(Path.Combine(root, "d" + i)).FullName;
-                if (i == 20) continue;
-                File.CreateSymbolicLink(Path.Combine(dir, "a"), Path.Combine(root, "d" + (i + 1)));
-                File.CreateSymbolicLink(Path.Combine(dir, "b"), Path.Combine(root, "d" + (i + 1)));
+                File.CreateSymbolicLink(Path.Combine(dir, "a"), next);
+                File.CreateSymbolicLink(Path.Combine(dir, "b"), next);
+                next = dir;
             }
             Stopwatch watch = Stopwatch.StartNew();
 
