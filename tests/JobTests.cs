@@ -87,6 +87,10 @@ namespace check_filesystem.Tests
             Assert.Equal(2, exitCode);
             Assert.Contains(Path.Combine(root, "sub", "b.dat"), output);
             Assert.DoesNotContain("c.dat", output);
+
+            (exitCode, output) = Run(program, "subdir=" + root + Path.DirectorySeparatorChar, "filename=*.dat", "filesize=512", "exclude=skip,sub");
+
+            Assert.Equal(0, exitCode);
         }
 
         [Theory]

@@ -74,7 +74,7 @@ namespace check_filesystem
                 // direct children of the start folder can be excluded, not deeper ones.
                 if (exclude != null)
                     for (int i = 0; i <= exclude.Length - 1; i++)
-                        exclude[i] = path + Path.DirectorySeparatorChar + exclude[i];
+                        exclude[i] = Path.GetFullPath(path + Path.DirectorySeparatorChar + exclude[i]);
 
                 if (debug == true)
                 {
@@ -147,10 +147,8 @@ namespace check_filesystem
                 {
                     foreach (string ex in exclude)
                     {
-                        // Exclude entries were prefixed with the start path in Run, so this
-                        // matches only when the subdir argument has the same form as
-                        // DirectoryInfo.FullName; a relative or trailing-slash subdir never
-                        // matches. The comparison ignores case.
+                        // Exclude entries were made full paths under the start folder in Run,
+                        // the same form as DirectoryInfo.FullName. The comparison ignores case.
                         if (ex.ToLower().CompareTo(subd.FullName.ToLower()) == 0)
                         {
                             if (debug == true) Console.WriteLine("Exclude: " + subd.FullName);

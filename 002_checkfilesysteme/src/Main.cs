@@ -85,12 +85,12 @@ namespace check_filesystem_e {
                 if (Operators.CompareString(path, "notSet", false) == 0 | Operators.CompareString(filename, "notSet", false) == 0 | filesize == -1)
                     ExitToNagios(2, "Arguments not set correctly or missing. Please use ARG=VALUE");
                 if (exclude != null) {
-                    // Each exclude entry becomes path + separator + name, so it matches a subfolder's
-                    // FullName in walkDirectoryTree only when subdir was given in the same
-                    // absolute form that DirectoryInfo reports.
+                    // Each exclude entry becomes the full path of path + separator + name, so it
+                    // matches a subfolder's FullName in walkDirectoryTree whether subdir was given
+                    // relative or with a trailing separator.
                     int num = exclude.Length - 1;
                     for (int index = 0; index <= num; ++index)
-                        exclude[index] = path + Path.DirectorySeparatorChar + exclude[index];
+                        exclude[index] = Path.GetFullPath(path + Path.DirectorySeparatorChar + exclude[index]);
                 }
                 if (debug) {
                     Console.WriteLine("Subdir: " + path);
