@@ -24,7 +24,7 @@ namespace check_filesystem_e {
         private static int    timeout  = 15;
         private static bool   debug    = false;
 
-        private static int    status = 0;
+        private static int    status = OK;
         private static string corruptFiles = null;
         private static int    corruptCount = 0;
         private static int    wellCount    = 0;
@@ -83,7 +83,7 @@ namespace check_filesystem_e {
                 // The scan needs a start folder, a name pattern and an expected size; if any of
                 // them keeps its default, the check exits critical before scanning.
                 if (Operators.CompareString(path, "notSet", false) == 0 | Operators.CompareString(filename, "notSet", false) == 0 | filesize == -1)
-                    ExitToNagios(2, "Arguments not set correctly or missing. Please use ARG=VALUE");
+                    ExitToNagios(CRITICAL, "Arguments not set correctly or missing. Please use ARG=VALUE");
                 if (exclude != null) {
                     // Each exclude entry becomes the full path of path + separator + name, so it
                     // matches a subfolder's FullName in walkDirectoryTree whether subdir was given
@@ -107,12 +107,12 @@ namespace check_filesystem_e {
                 timer.Interval = checked(timeout * 1000);
                 timer.Enabled = true;
                 walkDirectoryTree(path);
-                // status is set to 2 only by a corrupt file, so a tree with no matching files
-                // still reports OK with a count of zero.
-                if (status == 0)
-                    ExitToNagios(0, Strings.Replace("OK: " + Conversions.ToString(wellCount) + " files scaned in " + path + " No corrupt files found\r\n", "\\", "/", 1, -1, CompareMethod.Binary));
+                // status is set to CRITICAL only by a corrupt file, so a tree with no matching
+                // files still reports OK with a count of zero.
+                if (status == OK)
+                    ExitToNagios(OK, Strings.Replace("OK: " + Conversions.ToString(wellCount) + " files scaned in " + path + " No corrupt files found\r\n", "\\", "/", 1, -1, CompareMethod.Binary));
                 else
-                    ExitToNagios(2, Strings.Replace("CRITICAL: " + Conversions.ToString(wellCount + corruptCount) + " files scanned in " + path + " - " + Conversions.ToString(corruptCount) + " Files are corrupt - " + corruptFiles.Remove(corruptFiles.Length - 3, 3), "\\", "/", 1, -1, CompareMethod.Binary));
+                    ExitToNagios(CRITICAL, Strings.Replace("CRITICAL: " + Conversions.ToString(wellCount + corruptCount) + " files scanned in " + path + " - " + Conversions.ToString(corruptCount) + " Files are corrupt - " + corruptFiles.Remove(corruptFiles.Length - 3, 3), "\\", "/", 1, -1, CompareMethod.Binary));
             } catch (Exception ex) {
                 ProjectData.SetProjectError(ex);
                 Exception exception = ex;
@@ -120,7 +120,7 @@ namespace check_filesystem_e {
                     Console.WriteLine(exception.StackTrace);
                 // Any failure while parsing or scanning, such as a bad number or an unreadable
                 // folder, is reported as UNKNOWN with the exception message.
-                ExitToNagios(3, "UNKNOWN: " + exception.Message);
+                ExitToNagios(UNKNOWN, "UNKNOWN: " + exception.Message);
                 ProjectData.ClearProjectError();
             }
         }
@@ -146,7 +146,7 @@ namespace check_filesystem_e {
                     // Each corrupt path is followed by " - "; the critical report strips the last
                     // three characters to remove the trailing separator.
                     corruptFiles = corruptFiles + fileInfo.FullName + " - ";
-                    status = 2;
+                    status = CRITICAL;
                 } else {
                     ++wellCount;
                     if (debug)
@@ -189,14 +189,14 @@ namespace check_filesystem_e {
         /// is still in progress.
         /// </summary>
         public static void pluginTimedout(object sender, EventArgs e) {
-            ExitToNagios(3, "UNKNOWN: Plugin terminated. Timeout achieve (" + Conversions.ToString(timeout) + " sec)");
+            ExitToNagios(UNKNOWN, "UNKNOWN: Plugin terminated. Timeout achieve (" + Conversions.ToString(timeout) + " sec)");
         }
 
         public static void PrintHelp() {
             Console.WriteLine();
             Console.WriteLine("check_filesystem plugin for monitoring monitors integrity");
             Console.WriteLine("of files and report corrupted.");
-            Console.WriteLine("Copyright (C) 2014-" + Conversions.ToString(DateTime.Now.Year) + " Sample Monitoring Ltd");
+            Console.WriteLine("Copyright (C) 2014-" + Conversions.ToString(DateTime.Now.Year) + " " + AUTHOR);
             Console.WriteLine();
             Console.WriteLine("Usage:");
             Console.WriteLine("     subdir   - Directory to start scan");
@@ -210,21 +210,21 @@ namespace check_filesystem_e {
             Console.WriteLine("     help     - Show this text");
             Console.WriteLine("     debug    - Print details. NOT for use in production");
             Console.WriteLine();
-            ExitToNagios(3, null);
+            ExitToNagios(UNKNOWN, null);
         }
 
         public static void PrintUsage() {
             Console.WriteLine();
             Console.WriteLine("check_filesystem subdir=PATH filename=VALUE filesize=VALUE\r\n");
-            Console.WriteLine("Copyright (C) 2014-" + Conversions.ToString(DateTime.Now.Year) + " Sample Monitoring Ltd");
-            ExitToNagios(3, null);
+            Console.WriteLine("Copyright (C) 2014-" + Conversions.ToString(DateTime.Now.Year) + " " + AUTHOR);
+            ExitToNagios(UNKNOWN, null);
         }
 
         public static void PrintVersion() {
             Console.WriteLine();
-            Console.WriteLine("check_filesystem - Revision: 1.2");
-            Console.WriteLine("Copyright (C) 2014-" + Conversions.ToString(DateTime.Now.Year) + " Sample Monitoring Ltd");
-            ExitToNagios(3, null);
+            Console.WriteLine(PROGRAMNAME + " - " + VERSION);
+            Console.WriteLine("Copyright (C) 2014-" + Conversions.ToString(DateTime.Now.Year) + " " + AUTHOR);
+            ExitToNagios(UNKNOWN, null);
         }
     }
 }
