@@ -29,7 +29,6 @@ namespace check_filesystem_e {
         private static int    corruptCount = 0;
         private static int    wellCount    = 0;
 
-        [AccessedThroughProperty("timer")]
         private static System.Timers.Timer _timer;
 
         static Main() {
@@ -57,50 +56,49 @@ namespace check_filesystem_e {
         [STAThread]
         public static void Run(string[] args) {
             try {
-                foreach (string str in args) {
+                foreach (string arg in args) {
                     // Arguments are tested in order, so version, usage and help exit at once, and
                     // any arguments after them are never read.
-                    if (str.ToLower().StartsWith("debug"))
+                    if (arg.ToLower().StartsWith("debug"))
                         debug = true;
-                    if (str.ToLower().StartsWith("version"))
+                    if (arg.ToLower().StartsWith("version"))
                         PrintVersion();
-                    if (str.ToLower().StartsWith("usage"))
+                    if (arg.ToLower().StartsWith("usage"))
                         PrintUsage();
-                    if (str.ToLower().StartsWith("help"))
+                    if (arg.ToLower().StartsWith("help"))
                         PrintHelp();
-                    if (str.ToLower().StartsWith("subdir="))
-                        path = str.Split('=')[1];
-                    if (str.ToLower().StartsWith("exclude="))
-                        exclude = Strings.Split(str.Split('=')[1], ",", -1, CompareMethod.Binary);
-                    if (str.ToLower().StartsWith("filename="))
-                        filename = str.Split('=')[1];
-                    if (str.ToLower().StartsWith("filesize="))
-                        filesize = Conversions.ToInteger(str.Split('=')[1]);
-                    if (str.ToLower().StartsWith("timeout="))
-                        timeout = Conversions.ToInteger(str.Split('=')[1]);
+                    if (arg.ToLower().StartsWith("subdir="))
+                        path = arg.Split('=')[1];
+                    if (arg.ToLower().StartsWith("exclude="))
+                        exclude = Strings.Split(arg.Split('=')[1], ",");
+                    if (arg.ToLower().StartsWith("filename="))
+                        filename = arg.Split('=')[1];
+                    if (arg.ToLower().StartsWith("filesize="))
+                        filesize = Conversions.ToInteger(arg.Split('=')[1]);
+                    if (arg.ToLower().StartsWith("timeout="))
+                        timeout = Conversions.ToInteger(arg.Split('=')[1]);
                 }
 
                 // The scan needs a start folder, a name pattern and an expected size; if any of
                 // them keeps its default, the check exits critical before scanning.
-                if (Operators.CompareString(path, "notSet", false) == 0 | Operators.CompareString(filename, "notSet", false) == 0 | filesize == -1)
+                if (path == "notSet" | filename == "notSet" | filesize == -1)
                     ExitToNagios(CRITICAL, "Arguments not set correctly or missing. Please use ARG=VALUE");
                 if (exclude != null) {
                     // Each exclude entry becomes the full path of path + separator + name, so it
                     // matches a subfolder's FullName in walkDirectoryTree whether subdir was given
                     // relative or with a trailing separator.
-                    int num = exclude.Length - 1;
-                    for (int index = 0; index <= num; ++index)
+                    for (int index = 0; index <= exclude.Length - 1; ++index)
                         exclude[index] = Path.GetFullPath(path + Path.DirectorySeparatorChar + exclude[index]);
                 }
                 if (debug) {
                     Console.WriteLine("Subdir: " + path);
                     if (exclude != null) {
                         Console.WriteLine("Exclude: ");
-                        foreach (string str in exclude)
-                            Console.WriteLine("\t" + str);
+                        foreach (string item in exclude)
+                            Console.WriteLine("\t" + item);
                     }
                     Console.WriteLine("Filename:" + filename);
-                    Console.WriteLine("Filesize:" + Conversions.ToString(filesize));
+                    Console.WriteLine("Filesize:" + filesize);
                 }
                 // The timeout is in seconds and the timer interval in milliseconds; checked makes
                 // an overflowing value throw and report UNKNOWN instead of wrapping.
@@ -110,18 +108,15 @@ namespace check_filesystem_e {
                 // status is set to CRITICAL only by a corrupt file, so a tree with no matching
                 // files still reports OK with a count of zero.
                 if (status == OK)
-                    ExitToNagios(OK, Strings.Replace("OK: " + Conversions.ToString(wellCount) + " files scaned in " + path + " No corrupt files found\r\n", "\\", "/", 1, -1, CompareMethod.Binary));
+                    ExitToNagios(OK, Strings.Replace("OK: " + wellCount + " files scaned in " + path + " No corrupt files found\r\n", @"\", "/"));
                 else
-                    ExitToNagios(CRITICAL, Strings.Replace("CRITICAL: " + Conversions.ToString(wellCount + corruptCount) + " files scanned in " + path + " - " + Conversions.ToString(corruptCount) + " Files are corrupt - " + corruptFiles.Remove(corruptFiles.Length - 3, 3), "\\", "/", 1, -1, CompareMethod.Binary));
+                    ExitToNagios(CRITICAL, Strings.Replace("CRITICAL: " + (wellCount + corruptCount) + " files scanned in " + path + " - " + corruptCount + " Files are corrupt - " + corruptFiles.Remove(corruptFiles.Length - 3, 3), @"\", "/"));
             } catch (Exception ex) {
-                ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 if (debug)
-                    Console.WriteLine(exception.StackTrace);
+                    Console.WriteLine(ex.StackTrace);
                 // Any failure while parsing or scanning, such as a bad number or an unreadable
                 // folder, is reported as UNKNOWN with the exception message.
-                ExitToNagios(UNKNOWN, "UNKNOWN: " + exception.Message);
-                ProjectData.ClearProjectError();
+                ExitToNagios(UNKNOWN, "UNKNOWN: " + ex.Message);
             }
         }
 
@@ -153,23 +148,23 @@ namespace check_filesystem_e {
                         Console.WriteLine("\tOK: " + fileInfo.Name);
                 }
             }
-            foreach (DirectoryInfo directoryInfo1 in directoryInfo.GetDirectories()) {
-                bool flag = false;
+            foreach (DirectoryInfo subdirectoryInfo in directoryInfo.GetDirectories()) {
+                bool skipping = false;
                 if (exclude != null) {
-                    foreach (string str in exclude) {
+                    foreach (string excluded in exclude) {
                         // The match is case-insensitive and on the whole path, so an excluded
                         // folder is skipped together with everything below it, while folders that
                         // only share a prefix with it are still scanned.
-                        if (str.ToLower().CompareTo(directoryInfo1.FullName.ToLower()) == 0) {
+                        if (excluded.ToLower().CompareTo(subdirectoryInfo.FullName.ToLower()) == 0) {
                             if (debug)
-                                Console.WriteLine("Exclude: " + directoryInfo1.FullName);
-                            flag = true;
+                                Console.WriteLine("Exclude: " + subdirectoryInfo.FullName);
+                            skipping = true;
                             break;
                         }
                     }
                 }
-                if (!flag)
-                    walkDirectoryTree(directoryInfo1.FullName);
+                if (!skipping)
+                    walkDirectoryTree(subdirectoryInfo.FullName);
             }
         }
 
@@ -189,14 +184,14 @@ namespace check_filesystem_e {
         /// is still in progress.
         /// </summary>
         public static void pluginTimedout(object sender, EventArgs e) {
-            ExitToNagios(UNKNOWN, "UNKNOWN: Plugin terminated. Timeout achieve (" + Conversions.ToString(timeout) + " sec)");
+            ExitToNagios(UNKNOWN, "UNKNOWN: Plugin terminated. Timeout achieve (" + timeout + " sec)");
         }
 
         public static void PrintHelp() {
             Console.WriteLine();
             Console.WriteLine("check_filesystem plugin for monitoring monitors integrity");
             Console.WriteLine("of files and report corrupted.");
-            Console.WriteLine("Copyright (C) 2014-" + Conversions.ToString(DateTime.Now.Year) + " " + AUTHOR);
+            Console.WriteLine("Copyright (C) 2014-" + DateTime.Now.Year + " " + AUTHOR);
             Console.WriteLine();
             Console.WriteLine("Usage:");
             Console.WriteLine("     subdir   - Directory to start scan");
@@ -216,14 +211,14 @@ namespace check_filesystem_e {
         public static void PrintUsage() {
             Console.WriteLine();
             Console.WriteLine("check_filesystem subdir=PATH filename=VALUE filesize=VALUE\r\n");
-            Console.WriteLine("Copyright (C) 2014-" + Conversions.ToString(DateTime.Now.Year) + " " + AUTHOR);
+            Console.WriteLine("Copyright (C) 2014-" + DateTime.Now.Year + " " + AUTHOR);
             ExitToNagios(UNKNOWN, null);
         }
 
         public static void PrintVersion() {
             Console.WriteLine();
             Console.WriteLine(PROGRAMNAME + " - " + VERSION);
-            Console.WriteLine("Copyright (C) 2014-" + Conversions.ToString(DateTime.Now.Year) + " " + AUTHOR);
+            Console.WriteLine("Copyright (C) 2014-" + DateTime.Now.Year + " " + AUTHOR);
             ExitToNagios(UNKNOWN, null);
         }
     }
