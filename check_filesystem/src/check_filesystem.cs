@@ -97,8 +97,8 @@ namespace check_filesystem
 
                 walkDirectoryTree(path);
                 // The CRITICAL branch removes the last three characters, the trailing " - "
-                // separator appended per corrupt file at 134. Backslashes become forward slashes
-                // in both messages.
+                // separator appended per corrupt file in walkDirectoryTree. Backslashes become
+                // forward slashes in both messages.
                 if (status == OK) ExitToNagios(OK, Strings.Replace("OK: " + wellCount + " Dateien gescannt in " + path + " - Keine korrupten Dateien gefunden\r\n", @"\", "/"));
                 else ExitToNagios(CRITICAL, Strings.Replace("CRITICAL: " + (wellCount + corruptCount) + " Dateien gescannt in " + path + " - " + corruptCount + " Dateien sind korrupt - " + corruptFiles.Remove(corruptFiles.Length - 3, 3), @"\", "/"));
             }
@@ -122,7 +122,7 @@ namespace check_filesystem
             foreach (FileInfo file in files)
             {
                 // A zero filesize makes the modulo throw DivideByZeroException, which Run reports
-                // as UNKNOWN; the setter at 85 accepts any integer, so -1 is only a "not set"
+                // as UNKNOWN; parsing in Run accepts any integer, so -1 is only a "not set"
                 // marker. Example: with filesize=512 a 1536-byte file passes and a 1500-byte file
                 // is corrupt.
                 if ((file.Length % filesize) != 0)
